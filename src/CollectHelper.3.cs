@@ -3,7 +3,6 @@ using System.Linq;
 using System.Dynamic;
 
 using Nest;
-using elkcollect.Models;
 using System.Reflection;
 using Microsoft.CSharp.RuntimeBinder;
 using System.Net.Http;
@@ -49,7 +48,7 @@ namespace elkcollect.Helper
                         }
 
 
-                        var info = _elk.Index<dynamic>(Item, i => i
+                        var info = _elk.Index<dynamic>((object)Item, i => i
                                         .Index("ueb-assets-" + _date.ToString("yyyy.MM"))
                                         .Id(asset_tag + "_" + Item.instance_id));
 

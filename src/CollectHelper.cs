@@ -18,7 +18,6 @@ namespace elkcollect.Helper
         static HttpClient _httpClient;
         static ElasticClient _elk;
 
-        static DateTime _date;
 
         
 
@@ -75,10 +74,13 @@ namespace elkcollect.Helper
 
             json.created = time.ToString();
 
-            time = new DateTime(1970, 01, 01, 0, 0, 0, DateTimeKind.Utc);
-            time = time.AddSeconds(json.updated);
-            time = time.ToLocalTime();
-            json.updated = time.ToString();
+            if (!(json.updated is string))
+            {
+                time = new DateTime(1970, 01, 01, 0, 0, 0, DateTimeKind.Utc);
+                time = time.AddSeconds(json.updated);
+                time = time.ToLocalTime();
+                json.updated = time.ToString();
+            }
 
             json.timestamp = DateTime.Now;
             json.asset_tag = asset_tag;

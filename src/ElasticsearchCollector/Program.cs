@@ -42,7 +42,7 @@ namespace elkcollect.Helper
                 dynamic isppost = new ExpandoObject();
                 isppost.name = "Active Support Tunnel";
 
-                response = _httpClient.PostAsJsonAsync("api/commands/?sid=1", isppost).Result;
+                response = _httpClient.PostAsJsonAsync("api/commands/?sid=1", (object)isppost).Result;
                 if (response.IsSuccessStatusCode)
                 {
                     dynamic support = response.Content.ReadAsAsync<ExpandoObject>().Result;
@@ -51,7 +51,7 @@ namespace elkcollect.Helper
                 }
 
                 // Get the last ip...also gives us an ip for our own geo ip
-                response = _httpClient.GetAsync($"http://freegeoip.net/json/").Result;
+                response = _httpClient.GetAsync(Environment.GetEnvironmentVariable("GEOIP_URL") ?? "http://freegeoip.net/json/").Result;
                 if (response.IsSuccessStatusCode)
                 {
                     result = response.Content.ReadAsAsync<ExpandoObject>().Result;
@@ -209,7 +209,7 @@ namespace elkcollect.Helper
 
                 try
                 {
-                    client.BaseAddress = new Uri("http://api.telemetry.vendor.example/");
+                    client.BaseAddress = new Uri(Environment.GetEnvironmentVariable("TELEMETRY_URL") ?? "http://api.telemetry.vendor.example/");
 
                     response = client.GetAsync($"api/asset/data/" + asset_tag).Result;
                     if (response.IsSuccessStatusCode)

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Reflection;
-using elkcollect.Models;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using Nest;
@@ -46,9 +45,9 @@ namespace elkcollect.Helper
                             doc.storage.dedup = double.Parse(storage.dedup.Trim().Split(':')[0]);
                         }
                         catch { }
-                        var responses = _elk.Index<object>(doc, (Func<IndexDescriptor<object>, IIndexRequest>)(i => i
+                        var responses = _elk.Index<object>(doc, (Func<IndexDescriptor<object>, IIndexRequest<object>>)(i => i
                             .Index("ueb-metrics-" + _date.ToString("yyyy.MM"))
-                            .Id(asset_tag + "_storage_" + _date.ToString("yyyy.MM.dd_HH.mm"))
+                            .Id(asset_tag + "_storage_" + storage.name + "_" + _date.ToString("yyyy.MM.dd_HH.mm"))
                         ));
                         if(!responses.IsValid)
                         {

@@ -8,7 +8,7 @@ namespace elkcollect.Helper
 {
     public static partial class CollectHelper
     {
-        public static void IndexFailure(IIndexResponse response)
+        public static void IndexFailure(IndexResponse response)
         {
             dynamic e = new System.Dynamic.ExpandoObject();
             e.timestamp = DateTime.Now;
@@ -25,7 +25,7 @@ namespace elkcollect.Helper
             );
         }
 
-        public static void IndexFailure(IBulkResponse response)
+        public static void IndexFailure(BulkResponse response)
         {
             dynamic e = new System.Dynamic.ExpandoObject();
             e.timestamp = DateTime.Now;

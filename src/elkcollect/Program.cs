@@ -45,9 +45,11 @@ namespace elkcollect
             }
 
             // es must be available before we can do any indexing
-            if (!CollectHelper.ElkLogin("https://es.telemetry.example:443", "zenmerio", "<elk-password>") &&
-             !CollectHelper.ElkLogin("https://es.telemetry.example:8443", "zenmerio", "<elk-password>") &&
-             !CollectHelper.ElkLogin("https://es.telemetry.example:80", "zenmerio", "<elk-password>")
+            string elk_url = Environment.GetEnvironmentVariable("ELK_URL") ?? "https://es.telemetry.example";
+            string elk_password = Environment.GetEnvironmentVariable("ELK_PASSWORD");
+            if (!CollectHelper.ElkLogin(elk_url + ":443", "zenmerio", elk_password) &&
+             !CollectHelper.ElkLogin(elk_url + ":8443", "zenmerio", elk_password) &&
+             !CollectHelper.ElkLogin(elk_url + ":80", "zenmerio", elk_password)
             )
             {
                 Console.WriteLine("ERROR: cant connect to elk server");
@@ -87,7 +89,7 @@ namespace elkcollect
                     {
                         Console.WriteLine("Backup trigger");
 
-                        CollectHelper.IndexBackupTrigger(data.sys_id, data.backup_id, data.type, data.start_time, data.instance_id, data.log_file);
+                        CollectHelper.IndexBackupTrigger(Convert.ToString(data.sys_id), Convert.ToString(data.backup_id), Convert.ToString(data.type), Convert.ToString(data.start_time), Convert.ToString(data.instance_id), Convert.ToString(data.log_file));
                     }
                     else if(data.trigger == "rdr_session") 
                     {

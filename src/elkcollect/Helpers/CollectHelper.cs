@@ -69,7 +69,7 @@ namespace elkcollect.Helper
                 while (dr.Read())
                 {
                     var output = dr[0].ToString();
-                    dynamic result_sql_json = JsonConvert.DeserializeObject<ExpandoObject>(output);
+                    dynamic result_sql_json = JsonConvert.DeserializeObject<ExpandoObject>(output, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
 
                     // add more meta informations to json object
                     dynamic elk_doc_item = new ExpandoObject();

@@ -44,7 +44,7 @@ namespace elkcollect.Helper
                                     _data.capacity.percent_used = 100 * (_data.capacity.used + _data.capacity.ir_used) / _data.capacity.available;
                                 }
                                 catch (Exception _ex) { }
-                                IIndexResponse _idx = _elk.Index<object>(_data, (Func<IndexDescriptor<object>, IIndexRequest>)(i => i.Index("ueb-metrics-" + _date.ToString("yyyy.MM")).Id(asset_tag + "_capacity_" + _date.ToString("yyyy.MM.dd_HH.mm"))));
+                                IndexResponse _idx = _elk.Index<object>(_data, (Func<IndexDescriptor<object>, IIndexRequest<object>>)(i => i.Index("ueb-metrics-" + _date.ToString("yyyy.MM")).Id(asset_tag + "_capacity_" + _date.ToString("yyyy.MM.dd_HH.mm"))));
                                 if (!_idx.IsValid)
                                 {
                                     DebugConsole(typeof(CollectHelper), _idx, _data, System.Reflection.MethodBase.GetCurrentMethod().Name);

@@ -33,14 +33,14 @@ namespace elkcollect.Helper
                         obj.target = new ExpandoObject();
                         obj.target = row;
 
-                        IIndexResponse res = _elk.Index<dynamic>(obj, i => i
+                        IndexResponse res = _elk.Index<dynamic>((object)obj, i => i
                         .Index("ueb-metrics-" + _date.ToString("yyyy.MM"))
                         .Id(asset_tag + "_backup_copy_media" + obj.target.serial)
                         );
 
 
                         if (!res.IsValid)
-                            DebugHelper.DebugConsole(typeof(CollectHelper), res, obj, MethodInfo.GetCurrentMethod().Name);
+                            CollectHelper.DebugConsole(typeof(CollectHelper), res, obj, MethodInfo.GetCurrentMethod().Name);
                     }
                 }
 

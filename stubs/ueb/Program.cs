@@ -1,0 +1,25 @@
+// Plain stand-in for the backup appliance's REST API (a host program that cannot be had here), and for the two
+// outside web services of IndexAppliance (geoip, vendor telemetry) under paths of their own.
+// On http://localhost:80/ it answers GET and POST with the file <folder>/<path of the URL>.json, query left out,
+// from the first folder that has it, or 404.
+// Usage: ueb <folder> [<folder> ...]
+using System.Net;
+using System.Text;
+
+var listener = new HttpListener();
+listener.Prefixes.Add("http://localhost:80/");
+listener.Start();
+Console.WriteLine("appliance API stand-in on http://localhost:80/, answers from " + string.Join(", ", args));
+
+while (true)
+{
+    var context = listener.GetContext();
+    var path = Uri.UnescapeDataString(context.Request.Url.AbsolutePath).Trim('/') + ".json";
+    var file = args.Select(folder => Path.Combine(folder, path)).FirstOrDefault(File.Exists);
+    Console.WriteLine(context.Request.HttpMethod + " " + context.Request.Url.PathAndQuery + " -> " + (file ?? "404"));
+
+    context.Response.StatusCode = file == null ? 404 : 200;
+    context.Response.ContentType = "application/json";
+    context.Response.OutputStream.Write(file == null ? Encoding.UTF8.GetBytes("{\"error\":\"not found\"}") : File.ReadAllBytes(file));
+    context.Response.Close();
+}
