@@ -38,7 +38,7 @@ void Handle(HttpListenerContext context)
     if (request.Headers["Authorization"] != credentials)
     {
         context.Response.AddHeader("WWW-Authenticate", "Basic realm=\"security\"");
-        Answer(context, 401, Error("security_exception", "unable to authenticate user", 401));
+        Answer(context, 401, new JsonObject { ["error"] = Error("security_exception", "unable to authenticate user"), ["status"] = 401 });
     }
     else if (segments.Length == 0)
     {
@@ -72,26 +72,28 @@ void Handle(HttpListenerContext context)
     else if (segments.Length == 3 && segments[1] == "_doc" && request.HttpMethod == "GET")
     {
         var path = DocumentPath(segments[0], segments[2]);
-        var result = new JsonObject { ["_index"] = segments[0], ["_type"] = "_doc", ["_id"] = segments[2], ["found"] = File.Exists(path) };
-        if (File.Exists(path))
+        bool found = File.Exists(path);
+        var result = new JsonObject { ["_index"] = segments[0], ["_type"] = "_doc", ["_id"] = segments[2], ["found"] = found };
+        if (found)
         {
             result["_version"] = 1;
             result["_source"] = JsonNode.Parse(File.ReadAllText(path));
         }
-        Answer(context, File.Exists(path) ? 200 : 404, result);
+        Answer(context, found ? 200 : 404, result);
     }
     else
     {
-        Answer(context, 400, Error("illegal_argument_exception", "no handler for " + request.HttpMethod + " " + request.Url.AbsolutePath, 400));
+        Answer(context, 400, new JsonObject { ["error"] = Error("illegal_argument_exception", "no handler for " + request.HttpMethod + " " + request.Url.AbsolutePath), ["status"] = 400 });
     }
 }
 
 (int, JsonObject) Store(string index, string id, string document)
 {
     var result = new JsonObject { ["_index"] = index, ["_type"] = "_doc", ["_id"] = id };
-    if (Encoding.UTF8.GetByteCount(id) > 512)
+    int id_bytes = Encoding.UTF8.GetByteCount(id);
+    if (id_bytes > 512)
     {
-        result["error"] = Error("illegal_argument_exception", "id [" + id + "] is too long, must be no longer than 512 bytes but was: " + Encoding.UTF8.GetByteCount(id), 400)["error"].DeepClone();
+        result["error"] = Error("illegal_argument_exception", "id [" + id + "] is too long, must be no longer than 512 bytes but was: " + id_bytes);
         return (400, result);
     }
     JsonNode.Parse(document);
@@ -112,10 +114,10 @@ string DocumentPath(string index, string id)
     return Path.Combine(folder, index, Uri.EscapeDataString(id) + ".json");
 }
 
-JsonObject Error(string type, string reason, int status)
+JsonObject Error(string type, string reason)
 {
     var cause = new JsonObject { ["type"] = type, ["reason"] = reason };
-    return new JsonObject { ["error"] = new JsonObject { ["root_cause"] = new JsonArray(cause.DeepClone()), ["type"] = type, ["reason"] = reason }, ["status"] = status };
+    return new JsonObject { ["root_cause"] = new JsonArray(cause), ["type"] = type, ["reason"] = reason };
 }
 
 void Answer(HttpListenerContext context, int status, JsonNode json)
