@@ -48,9 +48,12 @@ namespace elkcollect.Helper
             }
 
             Console.WriteLine("[*][ " + DateTime.Now.ToString() + " ] Indexing command " + cmd + " " + args + " on ELK...");
-            var process = Process.Start(new ProcessStartInfo(cmd, args) { RedirectStandardOutput = true, UseShellExecute = false });
-            string output = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
+            string output;
+            using (var process = Process.Start(new ProcessStartInfo(cmd, args) { RedirectStandardOutput = true, UseShellExecute = false }))
+            {
+                output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+            }
 
             IndexContent(name, output, MethodBase.GetCurrentMethod().Name);
         }
