@@ -108,6 +108,22 @@ public class ElkcollectTests
     }
 
     [Fact]
+    public void ScheduledRunWithoutMasterIniIndexesTheApplianceWithoutDedup()
+    {
+        File.Move("/usr/bp/bpinit/master.ini", Scratch + "/master.ini");
+        try
+        {
+            var (code, output) = Run();
+            Assert.True(code == 0, output);
+            Assert.Null(Documents("ueb-appliance").Single()["dedup"]);
+        }
+        finally
+        {
+            File.Move(Scratch + "/master.ini", "/usr/bp/bpinit/master.ini");
+        }
+    }
+
+    [Fact]
     public void Level1IndexesCapacityMetricAndJobs()
     {
         var (code, output) = Run("level1");

@@ -237,7 +237,7 @@ namespace elkcollect.Helper
                 appliance.deploy_date = time_stamp;
 
                 // dedup type
-                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                if (Environment.OSVersion.Platform == PlatformID.Unix && File.Exists("/var/opt/zenmerio/platform_capabilities") && File.Exists("/usr/bp/bpinit/master.ini"))
                 {
                     string capabilities = File.ReadAllText("/var/opt/zenmerio/platform_capabilities");
                     string ini = File.ReadAllText("/usr/bp/bpinit/master.ini");

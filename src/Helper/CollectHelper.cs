@@ -45,7 +45,7 @@ namespace elkcollect.Helper
                 dynamic docid = job.id;
                 try
                 {
-                    backupId = job.id;
+                    backupId = job.backup_id;
                 }
                 catch
                 {

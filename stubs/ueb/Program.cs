@@ -1,7 +1,7 @@
 // Plain stand-in for the backup appliance's REST API (a host program that cannot be had here), and for the two
 // outside web services of IndexAppliance (geoip, vendor telemetry) under paths of their own.
-// On http://localhost:80/ it answers GET and POST with the file <folder>/<path of the URL>.json, query left out,
-// from the first folder that has it, or 404.
+// On http://localhost:80/ it answers GET and POST with the file <folder>/<path of the URL>/<query>.json, else
+// <folder>/<path of the URL>.json, from the first folder that has it, or 404.
 // Usage: ueb <folder> [<folder> ...]
 using System.Net;
 using System.Text;
@@ -14,8 +14,9 @@ Console.WriteLine("appliance API stand-in on http://localhost:80/, answers from 
 while (true)
 {
     var context = listener.GetContext();
-    var path = Uri.UnescapeDataString(context.Request.Url.AbsolutePath).Trim('/') + ".json";
-    var file = args.Select(folder => Path.Combine(folder, path)).FirstOrDefault(File.Exists);
+    var path = Uri.UnescapeDataString(context.Request.Url.AbsolutePath).Trim('/');
+    var query = Uri.UnescapeDataString(context.Request.Url.Query.TrimStart('?'));
+    var file = new[] { path + "/" + query + ".json", path + ".json" }.SelectMany(name => args.Select(folder => Path.Combine(folder, name))).FirstOrDefault(File.Exists);
     Console.WriteLine(context.Request.HttpMethod + " " + context.Request.Url.PathAndQuery + " -> " + (file ?? "404"));
 
     context.Response.StatusCode = file == null ? 404 : 200;

@@ -51,8 +51,8 @@ namespace elkcollect.Helper
 
         internal static void IndexMetricProcesses()
         {
-            string cmd = "ps axco % cpu,% mem,cmd | egrep 'tasker|httpd|autosynth|postgres|rdr|devmonitor' | tr - s ' '";
-            Process.Start(cmd);
+            string cmd = "ps axco %cpu,%mem,cmd | egrep 'tasker|httpd|autosynth|postgres|rdr|devmonitor' | tr -s ' '";
+            Process.Start("/bin/sh", new[] { "-c", cmd });
         }
 
        
