@@ -14,6 +14,7 @@ Console.WriteLine("appliance API stand-in on http://localhost:80/, answers from 
 while (true)
 {
     var context = listener.GetContext();
+    context.Request.InputStream.CopyTo(Stream.Null);
     var path = Uri.UnescapeDataString(context.Request.Url.AbsolutePath).Trim('/');
     var query = Uri.UnescapeDataString(context.Request.Url.Query.TrimStart('?'));
     var file = new[] { path + "/" + query + ".json", path + ".json" }.SelectMany(name => args.Select(folder => Path.Combine(folder, name))).FirstOrDefault(File.Exists);
