@@ -39,10 +39,10 @@ namespace elkcollect.Helper
                 catch (Exception) { }                
 
                 // Just adding dummy ssp.
-                dynamic isppost = new ExpandoObject();
-                isppost.name = "Active Support Tunnel";
+                dynamic support_command = new ExpandoObject();
+                support_command.name = "Active Support Tunnel";
 
-                response = _httpClient.PostAsJsonAsync("api/commands/?sid=1", (object)isppost).Result;
+                response = _httpClient.PostAsJsonAsync("api/commands/?sid=1", (object)support_command).Result;
                 if (response.IsSuccessStatusCode)
                 {
                     dynamic support = response.Content.ReadAsAsync<ExpandoObject>().Result;

@@ -13,48 +13,48 @@ namespace elkcollect.Helper
     {
         public static void IndexAssets()
         {
-            var time = _httpClient.GetAsync(string.Format("api/assets/?sid=1")).Result;
+            var response = _httpClient.GetAsync(string.Format("api/assets/?sid=1")).Result;
 
-            if (time.IsSuccessStatusCode){
-                dynamic items = time.Content.ReadAsAsync<ExpandoObject>().Result;
+            if (response.IsSuccessStatusCode){
+                dynamic items = response.Content.ReadAsAsync<ExpandoObject>().Result;
 
                 if (Extensions.HasAttr(items, "data"))
                 {
                     foreach(var item in items.data){
 
-                        dynamic  Item = new ExpandoObject();
+                        dynamic asset = new ExpandoObject();
 
         
-                        Item.timestamp = _date;
-                        Item.asset_tag = asset_tag;
-                        Item.asset_type = item.asset_type;
-                        Item.instance_id = item.id.ToString();
-                        Item.name = item.name;
+                        asset.timestamp = _date;
+                        asset.asset_tag = asset_tag;
+                        asset.asset_type = item.asset_type;
+                        asset.instance_id = item.id.ToString();
+                        asset.name = item.name;
 
                         if (item.asset_type == "physical")
                         {
-                            Item.os_family = item.os_family;
-                            Item.os_type = item.os_type;
+                            asset.os_family = item.os_family;
+                            asset.os_type = item.os_type;
 
                             if (item.min_max_policy != null){
-                                Item.retention_max = item.min_max_policy.retention_max;
-                                Item.retention_min = item.min_max_policy.retention_min;
+                                asset.retention_max = item.min_max_policy.retention_max;
+                                asset.retention_min = item.min_max_policy.retention_min;
                             }
                         }
                         else if (item.asset_type == "VMware Host")
                         {
-                            Item.os_family = item.type;
-                            Item.os_type = item.type;
+                            asset.os_family = item.type;
+                            asset.os_type = item.type;
                         }
 
 
-                        var info = _elk.Index<dynamic>((object)Item, i => i
+                        var info = _elk.Index<dynamic>((object)asset, i => i
                                         .Index("ueb-assets-" + _date.ToString("yyyy.MM"))
-                                        .Id(asset_tag + "_" + Item.instance_id));
+                                        .Id(asset_tag + "_" + asset.instance_id));
 
 
                         if (!info.IsValid) {
-                         DebugConsole(info, Item, System.Reflection.MethodBase.GetCurrentMethod().Name);
+                         DebugConsole(info, asset, System.Reflection.MethodBase.GetCurrentMethod().Name);
                         }
 
                     }//foreach

@@ -23,20 +23,20 @@ namespace elkcollect.Helper
             var response = _httpClient.GetAsync(url).Result;
             if (response.IsSuccessStatusCode)
             {
-                dynamic jbaseout = response.Content.ReadAsAsync<ExpandoObject>().Result;
+                dynamic result = response.Content.ReadAsAsync<ExpandoObject>().Result;
                 Console.WriteLine(url);
-                Console.WriteLine(JObject.FromObject(jbaseout).ToString());
-                if (!Extensions.HasAttr(jbaseout, "jobs"))
+                Console.WriteLine(JObject.FromObject(result).ToString());
+                if (!Extensions.HasAttr(result, "jobs"))
                 {
                     Console.WriteLine("ERRROR: No jobs info found!");
                     return;
                 }
-                if (jbaseout.jobs.Count == 0)
+                if (result.jobs.Count == 0)
                 {
                     Console.WriteLine("ERRROR: No jobs info found!");
                     return;
                 }
-                dynamic job = jbaseout.jobs[0];
+                dynamic job = result.jobs[0];
                 job.asset_tag = asset_tag;
                 job.license_edition = license_edition;
                 job.trigger = true;

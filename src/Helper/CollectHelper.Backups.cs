@@ -9,10 +9,10 @@ using System.Net.Http.Headers;
 namespace elkcollect.Helper {
     public static partial class CollectHelper {
         public static void IndexBackups() {
-            bool skip_login = false;
+            bool replication_only = false;
             if (!version.StartsWith("9.")) {
                 Console.WriteLine("[*][ " + DateTime.Now.ToString() + " ] Skip backup jobs and index replication only...");
-                skip_login = true;
+                replication_only = true;
             }
 
             Console.WriteLine("[*][ " + DateTime.Now.ToString() + " ] Indexing jobs history on ELK...");
@@ -23,7 +23,7 @@ namespace elkcollect.Helper {
                 if (Extensions.HasAttr(respObject, "data")) {
                     var bulkDescriptor = new BulkDescriptor();
                     foreach (dynamic dic in respObject.data) {
-                        if (!(skip_login && dic.type != "replication")) {
+                        if (!(replication_only && dic.type != "replication")) {
                             dic.asset_tag = asset_tag;
                             dic.license_edition = license_edition;
 

@@ -38,9 +38,9 @@ namespace elkcollect.Helper
                     bulkAll.Index<object>(i => i.Document(doc).Index(index).Id(id));
                 }
 
-                var asyncIndexResponse = _elk.Bulk(bulkAll);
-                if (!asyncIndexResponse.IsValid)
-                    CollectHelper.DebugConsole(asyncIndexResponse, MethodBase.GetCurrentMethod().Name);
+                var bulk_response = _elk.Bulk(bulkAll);
+                if (!bulk_response.IsValid)
+                    CollectHelper.DebugConsole(bulk_response, MethodBase.GetCurrentMethod().Name);
             }
         }
         
@@ -93,7 +93,7 @@ namespace elkcollect.Helper
         {
             string searchStr = "Check logfile in ";
 
-            string log_file_path = null;
+            string log_text = null;
             foreach (var v in output.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None))
             {
                 if (v.Contains(searchStr))
@@ -102,17 +102,17 @@ namespace elkcollect.Helper
                     var filePath = lines[0]; // [0]: path
                     if (File.Exists(filePath))
                     {
-                        log_file_path = ReadLogFile(filePath);
+                        log_text = ReadLogFile(filePath);
                     }
                     break;
                 }
             }
 
             // fallback
-            if (log_file_path == null)
+            if (log_text == null)
                 return null;
 
-            return log_file_path;
+            return log_text;
         }
 
         static string ReadLogFile (string path)

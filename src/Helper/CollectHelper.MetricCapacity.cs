@@ -17,37 +17,37 @@ namespace elkcollect.Helper
                 #region Metric
                 internal static void IndexMetricCapacity()
                 {
-                    string _url = "api/reports/system/capacity/?sid=1";
-                    Console.WriteLine("[*][ " + DateTime.Now.ToString() + " ] Indexing capacity " + _url + " on ELK...");
-                    HttpResponseMessage _response = _httpClient.GetAsync(_url).Result;
-                    if (_response.IsSuccessStatusCode)
+                    string url = "api/reports/system/capacity/?sid=1";
+                    Console.WriteLine("[*][ " + DateTime.Now.ToString() + " ] Indexing capacity " + url + " on ELK...");
+                    HttpResponseMessage response = _httpClient.GetAsync(url).Result;
+                    if (response.IsSuccessStatusCode)
                     {
-                        dynamic _results = _response.Content.ReadAsAsync<ExpandoObject>().Result;
-                        if(Extensions.HasAttr(_results, "data"))
+                        dynamic results = response.Content.ReadAsAsync<ExpandoObject>().Result;
+                        if(Extensions.HasAttr(results, "data"))
                         {
-                            if(_results.data.Count > 0)
+                            if(results.data.Count > 0)
                             {
-                                dynamic _data = new ExpandoObject();
-                                _data.type = "capacity";
-                                _data.asset_tag = asset_tag;
-                                _data.timestamp = _date;
-                                _data.capacity = new ExpandoObject();
+                                dynamic doc = new ExpandoObject();
+                                doc.type = "capacity";
+                                doc.asset_tag = asset_tag;
+                                doc.timestamp = _date;
+                                doc.capacity = new ExpandoObject();
                                 try
                                 {
-                                    _data.capacity.ir_used = _results.data[0].ir_used;
+                                    doc.capacity.ir_used = results.data[0].ir_used;
                                 }
-                                catch (Exception _ex) { }
-                                _data.capacity.used = _results.data[0].used;
-                                _data.capacity.available = _results.data[0].available;
+                                catch (Exception) { }
+                                doc.capacity.used = results.data[0].used;
+                                doc.capacity.available = results.data[0].available;
                                 try
                                 {
-                                    _data.capacity.percent_used = 100 * (_data.capacity.used + _data.capacity.ir_used) / _data.capacity.available;
+                                    doc.capacity.percent_used = 100 * (doc.capacity.used + doc.capacity.ir_used) / doc.capacity.available;
                                 }
-                                catch (Exception _ex) { }
-                                IndexResponse _idx = _elk.Index<object>(_data, (Func<IndexDescriptor<object>, IIndexRequest<object>>)(i => i.Index("ueb-metrics-" + _date.ToString("yyyy.MM")).Id(asset_tag + "_capacity_" + _date.ToString("yyyy.MM.dd_HH.mm"))));
-                                if (!_idx.IsValid)
+                                catch (Exception) { }
+                                IndexResponse index_response = _elk.Index<object>(doc, (Func<IndexDescriptor<object>, IIndexRequest<object>>)(i => i.Index("ueb-metrics-" + _date.ToString("yyyy.MM")).Id(asset_tag + "_capacity_" + _date.ToString("yyyy.MM.dd_HH.mm"))));
+                                if (!index_response.IsValid)
                                 {
-                                    DebugConsole(typeof(CollectHelper), _idx, _data, System.Reflection.MethodBase.GetCurrentMethod().Name);
+                                    DebugConsole(typeof(CollectHelper), index_response, doc, System.Reflection.MethodBase.GetCurrentMethod().Name);
                                 }
                             }
                         }

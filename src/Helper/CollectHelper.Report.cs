@@ -23,15 +23,15 @@ namespace elkcollect.Helper
                 dynamic data = response.Content.ReadAsAsync<ExpandoObject>().Result;
                 if (Extensions.HasAttr(data, "data") && (data.data.Count > 0)) 
                 {
-                    dynamic response2 = new ExpandoObject();
-                    response2.asset_tag = asset_tag;
-                    response2.type = report_name;
-                    response2.timestamp = _date;
-                    response2.content = Newtonsoft.Json.JsonConvert.SerializeObject(data.data);
-                    var response3 = _elk.Index((object) response2, i => i.Index("ueb-reports").Id(asset_tag + "_" + report_name));
-                    if (!response3.IsValid)
+                    dynamic doc = new ExpandoObject();
+                    doc.asset_tag = asset_tag;
+                    doc.type = report_name;
+                    doc.timestamp = _date;
+                    doc.content = Newtonsoft.Json.JsonConvert.SerializeObject(data.data);
+                    var index_response = _elk.Index((object) doc, i => i.Index("ueb-reports").Id(asset_tag + "_" + report_name));
+                    if (!index_response.IsValid)
                     {
-                        DebugConsole(response3, response2, MethodBase.GetCurrentMethod().Name);
+                        DebugConsole(index_response, doc, MethodBase.GetCurrentMethod().Name);
                     }
                 }
             }

@@ -19,10 +19,10 @@ namespace elkcollect.Helper
         {
             string apiUrl = "api/storage";
             Console.WriteLine("[*][ " + DateTime.Now.ToString() +" ] Indexing storages on ELK...");
-            var result_checks = _httpClient.GetAsync(apiUrl).Result;
-            if (result_checks.IsSuccessStatusCode)
+            var response = _httpClient.GetAsync(apiUrl).Result;
+            if (response.IsSuccessStatusCode)
             {
-                dynamic data = result_checks.Content.ReadAsAsync<System.Dynamic.ExpandoObject>().Result;
+                dynamic data = response.Content.ReadAsAsync<System.Dynamic.ExpandoObject>().Result;
                 if (Extensions.HasAttr(data, "storage"))
                 {
                     foreach (var storage in data.storage)
