@@ -17,7 +17,7 @@ namespace elkcollect
     {
         static void Main(string[] args)
         {
-            Thread.CurrentThread.Name = System.IO.Path.GetFileName(Environment.GetCommandLineArgs()[0]);
+            Thread.CurrentThread.Name = Path.GetFileName(Environment.GetCommandLineArgs()[0]);
 
             if (args.Length > 0 && args[0].Equals("version"))
             {
@@ -41,7 +41,7 @@ namespace elkcollect
                 var random = new Random();
                 int delay = random.Next(0, 1800);
                 Console.WriteLine("[*] Waiting "+delay+" seconds...");
-                Thread.Sleep(delay * (int)1000);
+                Thread.Sleep(delay * 1000);
             }
 
             // es must be available before we can do any indexing
@@ -125,7 +125,7 @@ namespace elkcollect
                 CollectHelper.IndexAppliance();
                 CollectHelper.IndexReportCapacity();
 
-                CollectHelper.IndexReport("/api/reports/replication/capacity ", "backupcopy_capacity");
+                CollectHelper.IndexReport("/api/reports/replication/capacity", "backupcopy_capacity");
 
                 CollectHelper.IndexReport(String.Format("/api/reports/storage/data_reduction/?start_date={0}&sid=1", DateTime.Now.AddMonths(-1).ToString("MM/dd/yy")), "data_reduction");
 

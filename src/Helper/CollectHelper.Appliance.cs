@@ -20,12 +20,12 @@ namespace elkcollect.Helper
         {
             Console.WriteLine($"[*][ {DateTime.Now} ] Indexing UEB appliance details on ELK...");
 
-            HttpResponseMessage response = _httpClient.GetAsync($"api/systems/details").Result;
+            HttpResponseMessage response = _httpClient.GetAsync("api/systems/details").Result;
             if (response.IsSuccessStatusCode)
             {
                 // Use content.ReadAsAsync to parse JSON encoded content (required .NET 4.5)
                 dynamic result = response.Content.ReadAsAsync<ExpandoObject>().Result;
-                dynamic appliance = (ExpandoObject)result.appliance;
+                dynamic appliance = result.appliance;
 
                 appliance.timestamp = _date;
 
@@ -70,8 +70,8 @@ namespace elkcollect.Helper
                     if (File.Exists("/var/log/httpd/access_log"))
                         access_logtext = File.ReadAllText("/var/log/httpd/access_log");
 
-                    DateTime? ui_legacy = new DateTime?(DateTime.Now.Date);
-                    DateTime? ui_satori = new DateTime?(DateTime.Now.Date);
+                    DateTime? ui_legacy = DateTime.Now.Date;
+                    DateTime? ui_satori = DateTime.Now.Date;
                     if (ssl_access_logtext.Contains("/recoveryconsole/bpl/cmcini.php") || access_logtext.Contains("/recoveryconsole/bpl/cmcini.php"))
                         File.WriteAllText("/tmp/elk_legacy_ui_access", ui_legacy.ToString());
                     else if (File.Exists("/tmp/elk_legacy_ui_access"))
@@ -117,7 +117,7 @@ namespace elkcollect.Helper
                 }
                 
                 // License
-                response = _httpClient.GetAsync($"api/license/?sid=1").Result;
+                response = _httpClient.GetAsync("api/license/?sid=1").Result;
                 if (response.IsSuccessStatusCode)
                 {
                     result = response.Content.ReadAsAsync<ExpandoObject>().Result;
@@ -211,12 +211,11 @@ namespace elkcollect.Helper
                 {
                     client.BaseAddress = new Uri(Environment.GetEnvironmentVariable("TELEMETRY_URL") ?? "http://api.telemetry.vendor.example/");
 
-                    response = client.GetAsync($"api/asset/data/" + asset_tag).Result;
+                    response = client.GetAsync("api/asset/data/" + asset_tag).Result;
                     if (response.IsSuccessStatusCode)
                     {
                         result = response.Content.ReadAsAsync<ExpandoObject>().Result;
-                        dynamic sf = new ExpandoObject();
-                        sf = Newtonsoft.Json.JsonConvert.DeserializeObject<ExpandoObject>(result.data);
+                        dynamic sf = JsonConvert.DeserializeObject<ExpandoObject>(result.data);
                         appliance.salesforce = sf;
                     }
                 }

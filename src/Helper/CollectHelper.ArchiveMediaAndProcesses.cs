@@ -14,7 +14,7 @@ namespace elkcollect.Helper
         internal static void IndexMetricConfigurableArchiveMedia()
         {
             string uri = "api/archive/media/configurable";
-            System.Console.WriteLine("[*][ " + System.DateTime.Now.ToString() + " ] Indexing backup copy targets configurable media on ELK...");
+            Console.WriteLine("[*][ " + DateTime.Now.ToString() + " ] Indexing backup copy targets configurable media on ELK...");
 
             HttpResponseMessage response = _httpClient.GetAsync(uri).Result;
 
@@ -30,7 +30,6 @@ namespace elkcollect.Helper
                         obj.type = "backup_copy_media";
                         obj.asset_tag = asset_tag;
                         obj.timestamp = _date;
-                        obj.target = new ExpandoObject();
                         obj.target = row;
 
                         IndexResponse res = _elk.Index<dynamic>((object)obj, i => i

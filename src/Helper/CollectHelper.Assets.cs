@@ -13,7 +13,7 @@ namespace elkcollect.Helper
     {
         public static void IndexAssets()
         {
-            var response = _httpClient.GetAsync(string.Format("api/assets/?sid=1")).Result;
+            var response = _httpClient.GetAsync("api/assets/?sid=1").Result;
 
             if (response.IsSuccessStatusCode){
                 dynamic items = response.Content.ReadAsAsync<ExpandoObject>().Result;
@@ -54,15 +54,15 @@ namespace elkcollect.Helper
 
 
                         if (!info.IsValid) {
-                         DebugConsole(info, asset, System.Reflection.MethodBase.GetCurrentMethod().Name);
+                         DebugConsole(info, asset, MethodBase.GetCurrentMethod().Name);
                         }
 
-                    }//foreach
+                    }
 
-                }//if_container_has_data
+                }
 
-            }//http_response
-        }//Index_Assets
+            }
+        }
 
-    }//Class
+    }
 }

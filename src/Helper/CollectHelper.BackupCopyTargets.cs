@@ -30,7 +30,6 @@ namespace elkcollect.Helper
                         col.type = "backup_copy_target";
                         col.asset_tag = asset_tag;
                         col.timestamp = _date;
-                        col.target = new ExpandoObject();
                         col.target = obj;
 
                         var indexResponse = _elk.Index<object>((object)col, i => i.Index($"ueb-metrics-{_date.ToString("yyyy.MM")}").Id(asset_tag + "_backup_copy_target_" + col.target.id + "_" + _date.ToString("yyyy.MM.dd_HH.mm")));

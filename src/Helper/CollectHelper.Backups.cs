@@ -21,7 +21,6 @@ namespace elkcollect.Helper {
             if (response.IsSuccessStatusCode) {
                 dynamic respObject = response.Content.ReadAsAsync<ExpandoObject>().Result;
                 if (Extensions.HasAttr(respObject, "data")) {
-                    var bulkDescriptor = new BulkDescriptor();
                     foreach (dynamic dic in respObject.data) {
                         if (!(replication_only && dic.type != "replication")) {
                             dic.asset_tag = asset_tag;
@@ -45,7 +44,7 @@ namespace elkcollect.Helper {
 
                             try {
                                 // job start time
-                                var origin = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+                                var origin = DateTime.UnixEpoch;
                                 dic.timestamp = origin.AddSeconds(dic.sort_start_time);
                             } catch { }
 

@@ -31,8 +31,7 @@ namespace elkcollect.Helper
                 foreach (object doc in all_db)
                 {
                     // unique doc id: asset tag + timestamp(creation of db report)
-                    string id = Guid.NewGuid().ToString();
-                    id = ((dynamic)doc).asset_tag + "_" + ((dynamic)doc).timestamp;
+                    string id = ((dynamic)doc).asset_tag + "_" + ((dynamic)doc).timestamp;
 
                     // add document in bulk index
                     bulkAll.Index<object>(i => i.Document(doc).Index(index).Id(id));
@@ -53,7 +52,7 @@ namespace elkcollect.Helper
             string db_user_password = @"";
             string create_json_query = sql;
 
-            if (select_json == true)
+            if (select_json)
             {
                 create_json_query = "select row_to_json(t) from(" + sql + ") t";
             }
@@ -76,7 +75,7 @@ namespace elkcollect.Helper
                     ((IDictionary<String, Object>)elk_doc_item)[query_name] = result_sql_json;
                     elk_doc_item.asset_tag = asset_tag;
                     elk_doc_item.type = query_name;
-                    elk_doc_item.timestamp = ((result_sql_json.start_time)).Replace(" ", "T");
+                    elk_doc_item.timestamp = result_sql_json.start_time.Replace(" ", "T");
 
                     // Send to elk 
                     resultList.Add(elk_doc_item);
@@ -107,10 +106,6 @@ namespace elkcollect.Helper
                     break;
                 }
             }
-
-            // fallback
-            if (log_text == null)
-                return null;
 
             return log_text;
         }

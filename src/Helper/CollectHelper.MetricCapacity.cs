@@ -44,7 +44,7 @@ namespace elkcollect.Helper
                                     doc.capacity.percent_used = 100 * (doc.capacity.used + doc.capacity.ir_used) / doc.capacity.available;
                                 }
                                 catch (Exception) { }
-                                IndexResponse index_response = _elk.Index<object>(doc, (Func<IndexDescriptor<object>, IIndexRequest<object>>)(i => i.Index("ueb-metrics-" + _date.ToString("yyyy.MM")).Id(asset_tag + "_capacity_" + _date.ToString("yyyy.MM.dd_HH.mm"))));
+                                IndexResponse index_response = _elk.Index<object>((object)doc, i => i.Index("ueb-metrics-" + _date.ToString("yyyy.MM")).Id(asset_tag + "_capacity_" + _date.ToString("yyyy.MM.dd_HH.mm")));
                                 if (!index_response.IsValid)
                                 {
                                     DebugConsole(typeof(CollectHelper), index_response, doc, System.Reflection.MethodBase.GetCurrentMethod().Name);

@@ -7,7 +7,6 @@ namespace elkcollect.Helper
     using System.Net.Http;
     using System.Reflection;
     using Microsoft.CSharp.RuntimeBinder;
-    using Binder = Microsoft.CSharp.RuntimeBinder.Binder;
 
     public static partial class CollectHelper
     {
@@ -16,7 +15,7 @@ namespace elkcollect.Helper
 
         public static void IndexReport(string api,string report_name)
         {
-            Console.Out.WriteLine(("[*][ " + DateTime.Now.ToString() + " ] Indexing report " + api + " on ELK..."));
+            Console.WriteLine("[*][ " + DateTime.Now.ToString() + " ] Indexing report " + api + " on ELK...");
             HttpResponseMessage response = _httpClient.GetAsync(api).Result;
             if (response.IsSuccessStatusCode)
             {
@@ -27,7 +26,7 @@ namespace elkcollect.Helper
                     doc.asset_tag = asset_tag;
                     doc.type = report_name;
                     doc.timestamp = _date;
-                    doc.content = Newtonsoft.Json.JsonConvert.SerializeObject(data.data);
+                    doc.content = JsonConvert.SerializeObject(data.data);
                     var index_response = _elk.Index((object) doc, i => i.Index("ueb-reports").Id(asset_tag + "_" + report_name));
                     if (!index_response.IsValid)
                     {

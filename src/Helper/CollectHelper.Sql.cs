@@ -65,7 +65,7 @@ namespace elkcollect.Helper
                     mydata.timestamp = _date;
                     mydata.execution_time = sw.ElapsedMilliseconds;
 
-                    var index_response = _elk.Index<object>(mydata, (Func<IndexDescriptor<object>, IIndexRequest<object>>)(i => i.Index("ueb-reports").Id(asset_tag + "_" + query_name)));
+                    var index_response = _elk.Index<object>((object)mydata, i => i.Index("ueb-reports").Id(asset_tag + "_" + query_name));
 
                     if(!index_response.IsValid)
                     {

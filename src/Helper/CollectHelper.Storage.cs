@@ -22,16 +22,16 @@ namespace elkcollect.Helper
             var response = _httpClient.GetAsync(apiUrl).Result;
             if (response.IsSuccessStatusCode)
             {
-                dynamic data = response.Content.ReadAsAsync<System.Dynamic.ExpandoObject>().Result;
+                dynamic data = response.Content.ReadAsAsync<ExpandoObject>().Result;
                 if (Extensions.HasAttr(data, "storage"))
                 {
                     foreach (var storage in data.storage)
                     {
-                        dynamic doc = new System.Dynamic.ExpandoObject();
+                        dynamic doc = new ExpandoObject();
                         doc.type = "storage";
                         doc.asset_tag = asset_tag;
                         doc.timestamp = _date;
-                        doc.storage = new System.Dynamic.ExpandoObject();
+                        doc.storage = new ExpandoObject();
                         doc.storage.name = storage.name;
                         doc.storage.usage = storage.usage;
                         doc.storage.mb_free = storage.mb_free;
@@ -45,10 +45,10 @@ namespace elkcollect.Helper
                             doc.storage.dedup = double.Parse(storage.dedup.Trim().Split(':')[0]);
                         }
                         catch { }
-                        var responses = _elk.Index<object>(doc, (Func<IndexDescriptor<object>, IIndexRequest<object>>)(i => i
+                        var responses = _elk.Index<object>((object)doc, i => i
                             .Index("ueb-metrics-" + _date.ToString("yyyy.MM"))
                             .Id(asset_tag + "_storage_" + storage.name + "_" + _date.ToString("yyyy.MM.dd_HH.mm"))
-                        ));
+                        );
                         if(!responses.IsValid)
                         {
                             DebugConsole(responses, doc, MethodBase.GetCurrentMethod().Name);

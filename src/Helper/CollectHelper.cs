@@ -68,7 +68,7 @@ namespace elkcollect.Helper
         internal static void IndexAlertTrigger(dynamic json)
         {
         
-            DateTime time = new DateTime(1970, 01, 01, 0, 0, 0, DateTimeKind.Utc);
+            DateTime time = DateTime.UnixEpoch;
             time = time.AddSeconds(json.created);
             time = time.ToLocalTime();
 
@@ -76,7 +76,7 @@ namespace elkcollect.Helper
 
             if (!(json.updated is string))
             {
-                time = new DateTime(1970, 01, 01, 0, 0, 0, DateTimeKind.Utc);
+                time = DateTime.UnixEpoch;
                 time = time.AddSeconds(json.updated);
                 time = time.ToLocalTime();
                 json.updated = time.ToString();
