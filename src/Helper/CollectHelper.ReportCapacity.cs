@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Data.Odbc;
-using System.Data.SqlClient;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using Npgsql;
